@@ -12,7 +12,7 @@ using System.IO;
 using System.Linq;
 using System.Text;
 using Unity.Android.Gradle;
-using Unity.Android.Gradle.AssetPacksDistribution;
+using static Unity.Android.Gradle.AssetPacksDistribution;
 using Unity.Android.Types;
 using Unity.IL2CPP.Api;
 using Unity.IL2CPP.Bee.BuildLogic;

@@ -29,11 +29,11 @@ namespace AndroidPlayerBuildProgram
             }
             else if (toolChain.Architecture is x86Architecture)
             {
-                device = all.FirstOrDefault(d => d.TargetArchitecture == AndroidArchitecture.x86);
+                device = all.FirstOrDefault(d => d.TargetArchitecture == AndroidArchitecture.X86);
             }
             else if (toolChain.Architecture is x64Architecture)
             {
-                device = all.FirstOrDefault(d => d.TargetArchitecture == AndroidArchitecture.x86_64);
+                device = all.FirstOrDefault(d => d.TargetArchitecture == AndroidArchitecture.X86_64);
             }
 
             // Reached with null both for an architecture outside the four checked and for a known
@@ -67,12 +67,12 @@ namespace AndroidPlayerBuildProgram
 
             if (architecture is x86Architecture)
             {
-                return AndroidArchitecture.x86;
+                return AndroidArchitecture.X86;
             }
 
             if (architecture is x64Architecture)
             {
-                return AndroidArchitecture.x86_64;
+                return AndroidArchitecture.X86_64;
             }
 
             throw new Exception("Couldn't resolve android architecture from Bee architecture '" + architecture.DisplayName + "'");

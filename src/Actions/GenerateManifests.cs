@@ -615,7 +615,7 @@ namespace AndroidPlayerBuildProgram.Actions
                 }.Concat(result);
 
             var dependencies = new List<NPath>();
-            dependencies.Add(featureCheckList);
+            dependencies.AddRange(featureCheckList);
             dependencies.Add(manifestConfiguration.LauncherManifestTemplatePath);
             dependencies.Add(manifestConfiguration.LibraryManifestTemplatePath);
 

@@ -1,0 +1,8 @@
+namespace AndroidPlayerBuildProgram.Data
+{
+    public class ABITools
+    {
+        public string ObjCopyPath;
+        public string StripPath;
+    }
+}
