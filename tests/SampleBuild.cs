@@ -1,0 +1,88 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Xml.Linq;
+using Editor;
+using NiceIO;
+
+namespace Tests
+{
+    /// <summary>
+    /// The host's stand-in writes a sample game project into a fresh folder, then the program is
+    /// started there in its own process, as the editor starts it.
+    /// </summary>
+    public class SampleBuild
+    {
+        public readonly NPath Folder;
+        public readonly int ExitCode;
+        public readonly string Errors;
+
+        SampleBuild(NPath folder, int exitCode, string errors)
+        {
+            Folder = folder;
+            ExitCode = exitCode;
+            Errors = errors;
+        }
+
+        public static SampleBuild Run(Action<SampleProject> configure = null, Action<NPath> stage = null, params string[] settings)
+        {
+            var folder = new NPath(Directory.CreateTempSubdirectory("sample-").FullName);
+            var sample = new SampleProject();
+            foreach (var setting in settings)
+                sample.Apply(setting);
+            configure?.Invoke(sample);
+            sample.Write(folder.ToString());
+            stage?.Invoke(folder);
+
+            var program = System.IO.Path.Combine(AppContext.BaseDirectory, "AndroidPlayerBuildProgram.dll");
+            var start = new ProcessStartInfo("dotnet", $"\"{program}\" input.json output.json")
+            {
+                WorkingDirectory = folder.ToString(),
+                RedirectStandardError = true,
+                RedirectStandardOutput = true
+            };
+            using (var process = Process.Start(start))
+            {
+                var output = process.StandardOutput.ReadToEndAsync();
+                var errors = process.StandardError.ReadToEnd();
+                process.WaitForExit();
+                return new SampleBuild(folder, process.ExitCode, errors + output.Result);
+            }
+        }
+
+        public static SampleBuild Run(params string[] settings) => Run(null, null, settings);
+
+        /// <summary>The build must have succeeded.</summary>
+        public SampleBuild Succeeded()
+        {
+            if (ExitCode != 0)
+                throw new Exception($"The build failed ({ExitCode}): {Errors}");
+            return this;
+        }
+
+        public NPath Path(string relative) => Folder.Combine(relative);
+        public bool Exists(string relative) => Path(relative).Exists();
+        public string Read(string relative) => Path(relative).ReadAllText();
+        public byte[] Bytes(string relative) => File.ReadAllBytes(Path(relative).ToString());
+        public XElement Xml(string relative) => XElement.Parse(Read(relative));
+
+        public const string Project = "Build/Game";
+        public const string Data = Project + "/unityLibrary/src/main/assets/bin/Data";
+        public const string JniLibs = Project + "/unityLibrary/src/main/jniLibs";
+        public const string LibraryManifest = Project + "/unityLibrary/src/main/AndroidManifest.xml";
+        public const string Artifacts = "Library/Bee/artifacts/Android";
+
+        /// <summary>The entries of an archive, as Debian's 7-Zip lists them.</summary>
+        public string[] ArchiveEntries(string relative)
+        {
+            var start = new ProcessStartInfo("7z", $"l -slt \"{Path(relative)}\"") { RedirectStandardOutput = true };
+            using (var process = Process.Start(start))
+            {
+                var lines = process.StandardOutput.ReadToEnd().Split('\n');
+                process.WaitForExit();
+                return lines.Where(l => l.StartsWith("Path = ")).Skip(1).Select(l => l.Substring(7).Trim()).ToArray();
+            }
+        }
+    }
+}
