@@ -188,8 +188,9 @@ namespace Tests
             foreach (var abi in new[] { "armeabi-v7a", "arm64-v8a" })
                 foreach (var library in new[] { "libmain", "libunity", "libmonobdwgc-2.0" })
                     Assert.Equal(Default.Bytes($"PlayerPackage/Variations/mono2x/Release/Symbols/{abi}/{library}.sym.so"), Default.Bytes($"{Project}/unityLibrary/symbols/{abi}/{library}.so"));
-            Assert.Contains("arm64-v8a/libmonobdwgc-2.0.so", Default.ArchiveEntries("Build/symbols.zip"));
-            Assert.Equal(8, Default.ArchiveEntries("Build/symbols.zip").Length);
+            var entries = Default.ArchiveEntries("Build/symbols.zip");
+            Assert.Equal(6, entries.Count);
+            Assert.Contains("arm64-v8a/libmonobdwgc-2.0.so", entries.Keys);
         }
     }
 }

@@ -78,7 +78,7 @@ namespace Tests
             Assert.Contains("warning: Failed to locate 'libmain.{.dbg.so,.sym.so,.so}' symbol in PlayerPackage/Variations/mono2x/Release/Symbols/arm64-v8a", build.Errors);
             Assert.False(build.Exists($"{Project}/unityLibrary/symbols/arm64-v8a/libmain.so"));
             Assert.Equal(5, build.Bytes($"{Project}/unityLibrary/symbols/arm64-v8a/libunity.so").Length);
-            Assert.Contains("armeabi-v7a/libmain.so", build.ArchiveEntries("Build/symbols.zip"));
+            Assert.Contains("armeabi-v7a/libmain.so", build.ArchiveEntries("Build/symbols.zip").Keys);
         }
     }
 }

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
@@ -73,15 +74,25 @@ namespace Tests
         public const string LibraryManifest = Project + "/unityLibrary/src/main/AndroidManifest.xml";
         public const string Artifacts = "Library/Bee/artifacts/Android";
 
-        /// <summary>The entries of an archive, as Debian's 7-Zip lists them.</summary>
-        public string[] ArchiveEntries(string relative)
+        /// <summary>The files in an archive and their methods, as Debian's 7-Zip lists them.</summary>
+        public Dictionary<string, string> ArchiveEntries(string relative)
         {
             var start = new ProcessStartInfo("7z", $"l -slt \"{Path(relative)}\"") { RedirectStandardOutput = true };
             using (var process = Process.Start(start))
             {
-                var lines = process.StandardOutput.ReadToEnd().Split('\n');
+                var entries = new Dictionary<string, string>();
+                string path = null;
+                foreach (var line in process.StandardOutput.ReadToEnd().Split('\n').Select(l => l.Trim()))
+                {
+                    if (line.StartsWith("Path = "))
+                        path = line.Substring(7);
+                    else if (line == "Folder = +")
+                        path = null;
+                    else if (line.StartsWith("Method = ") && path != null)
+                        entries[path] = line.Substring(9);
+                }
                 process.WaitForExit();
-                return lines.Where(l => l.StartsWith("Path = ")).Skip(1).Select(l => l.Substring(7).Trim()).ToArray();
+                return entries;
             }
         }
     }
