@@ -74,6 +74,9 @@ namespace Tests
         public const string LibraryManifest = Project + "/unityLibrary/src/main/AndroidManifest.xml";
         public const string Artifacts = "Library/Bee/artifacts/Android";
 
+        /// <summary>A library's header, sections and dynamic symbols, as readelf reads them.</summary>
+        public string Readelf(string relative) => Bee.TundraBackend.CommandRunner.Run($"readelf -h -S --dyn-syms -W \"{Path(relative)}\"").Output;
+
         /// <summary>The files in an archive and their methods, as Debian's 7-Zip lists them.</summary>
         public Dictionary<string, string> ArchiveEntries(string relative)
         {

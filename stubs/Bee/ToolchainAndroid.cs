@@ -56,9 +56,11 @@ namespace Bee.Toolchain.Android
         /// </summary>
         public override BuiltNativeProgram SetupSharedLibrary(NPath output, IEnumerable<NPath> sources, IEnumerable<NPath> libraries)
         {
+            // The static libraries are linked whole, so that each shows in the library's symbols.
             var inputs = sources.Concat(libraries).ToArray();
             Backend.Current.AddAction($"Link {output}", new[] { output }, inputs.Concat(new[] { m_Ndk.Clang }).ToArray(), m_Ndk.Clang.InQuotes(),
-                new[] { "-shared", "-fPIC", "-g", "-o", output.InQuotes() }.Concat(inputs.Select(i => i.InQuotes())).ToArray());
+                new[] { "-shared", "-fPIC", "-g", "-o", output.InQuotes() }.Concat(sources.Select(i => i.InQuotes()))
+                    .Append("-Wl,--whole-archive").Concat(libraries.Select(i => i.InQuotes())).Append("-Wl,--no-whole-archive").ToArray());
             var debugFile = output.ChangeExtension("dbg.so");
             var symbolFile = output.ChangeExtension("sym.so");
             Backend.Current.AddAction($"Generate {debugFile}", new[] { debugFile }, new[] { output }, m_Ndk.ObjCopy.InQuotes(),

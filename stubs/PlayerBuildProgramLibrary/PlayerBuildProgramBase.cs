@@ -150,19 +150,83 @@ namespace PlayerBuildProgramLibrary
             return new[] { FilesHelper.SetupCopyFile(pluginDest, pluginPath) };
         }
 
+        /// <summary>
+        /// Converts the linker output and builds it for each architecture, unless an IDE project is
+        /// generated: then the platform runs the converter from its own project.
+        /// </summary>
         IEnumerable<NPath> SetupIl2CppBuild()
         {
-            throw new NotImplementedException("IL-to-C++ build");
+            if (PlayerBuildConfig.GenerateIdeProject)
+                return new NPath[0];
+
+            var setup = SetupIl2Cpp(GameAssemblyName);
+            var plugins = m_Context.InputData.Get<PluginsData>().Plugins;
+            var programs = new Dictionary<ToolChain, BuiltNativeProgram>();
+            foreach (var architecture in Architectures)
+            {
+                var toolChain = GetIl2CppToolChain(setup.BuildLogic, architecture, null, null);
+                var libraries = setup.BuildLogic.BaseLibLibrariesFor(BaseLibDir, new NativeProgramConfiguration(toolChain)).Select(l => l.Path).ToList();
+                if (SupportsStaticLibraryPlugins)
+                    libraries.AddRange(plugins.Where(p => p.AssetPath.ToNPath().HasExtension("a") && ParseArchitecture(p.Architecture) == architecture).Select(p => p.AssetPath.ToNPath()));
+                var output = Il2CppOutput.Parent.Combine("il2cppBuild", architecture.DisplayName, "GameAssembly" + GeneratedCodeLibraryExtension);
+                programs[toolChain] = toolChain.SetupSharedLibrary(output, setup.ConversionResult.GeneratedCode.Sources.ValuesWithoutCondition, libraries);
+            }
+
+            var deployDirectory = Il2CppOutput.Parent.Combine("il2cppDeploy");
+            var nodes = SetupPostProcessingAndDeploymentOfIl2CppPrograms(programs, deployDirectory).ToList();
+            nodes.AddRange(SetupCopyIl2CppLibraries(deployDirectory));
+            nodes.AddRange(FilesHelper.SetupCopyOfGeneratedFilesInDirectory(PlayerDataDir.Combine(PlayerIl2CppDataDir), Il2CppOutput.Combine("data")));
+            nodes.AddRange(FilesHelper.SetupCopyOfGeneratedFilesInDirectory(PlayerBackupDir, Il2CppOutput.Combine("cpp")));
+            return nodes;
         }
 
+        /// <summary>
+        /// The converter's stand-in: one C++ source an assembly of the linker output, each with a
+        /// function named after the assembly, and metadata that names the assemblies.
+        /// </summary>
         protected Il2CppSetup SetupIl2Cpp(string gameAssemblyName)
         {
-            throw new NotImplementedException("IL-to-C++ conversion");
+            var assemblies = LinkerOutput.Files("*.dll");
+            var sources = assemblies.Select(a => Il2CppOutput.Combine("cpp", a.FileNameWithoutExtension + ".cpp")).ToList();
+            var metadata = Il2CppOutput.Combine("data/Metadata/global-metadata.dat");
+            Backend.Current.AddCSharpAction<object>("Il2Cpp", sources.Append(metadata).ToArray(), assemblies, (context, arguments) =>
+            {
+                for (int i = 0; i < assemblies.Length; i++)
+                    sources[i].WriteAllText($"extern \"C\" int il2cpp_{CIdentifier(assemblies[i].FileNameWithoutExtension)}() {{ return {i}; }}\n");
+                metadata.WriteAllText(string.Join("\n", assemblies.Select(a => a.FileName)) + "\n");
+            }, null, new[] { Il2CppOutput });
+
+            if (SupportsEngineStripping && m_Context.InputData.Get<LinkerConfig>().PerformEngineStripping && AddEngineStrippingSourcesToIl2CppOutput)
+                sources.AddRange(SetupRegistrationFilesForCodeStripping());
+
+            var compilationRequest = new CompilationRequest();
+            compilationRequest.Settings.Configuration = PlayerBuildConfig.Development ? BuildConfiguration.Debug : BuildConfiguration.Release;
+            return new Il2CppSetup
+            {
+                Il2CppData = new Il2CppData
+                {
+                    CompilationRequest = compilationRequest,
+                    SettingsForConversionAndCompilation = new ConversionAndCompilationSettings { Platform = Il2CppPlatformName, BaseLibDir = BaseLibDir, OutputDirectory = Il2CppOutput }
+                },
+                BuildLogic = MakePlatformBuildLogic(new EnvironmentData()),
+                ConversionResult = new ConversionResult { GeneratedCode = new GeneratedCode { Sources = new SourceFiles { ValuesWithoutCondition = sources } } }
+            };
         }
 
+        /// <summary>The engine's class registration for the linker output: one function an assembly.</summary>
         protected IEnumerable<NPath> SetupRegistrationFilesForCodeStripping()
         {
-            throw new NotImplementedException("engine code stripping");
+            var assemblies = LinkerOutput.Files("*.dll");
+            var registration = m_Artifacts.Combine("EngineStripping/UnityClassRegistration.cpp");
+            Backend.Current.AddCSharpAction("ClassRegistration", new[] { registration }, assemblies, context =>
+            {
+                var functions = assemblies.Select(a => $"RegisterClasses_{CIdentifier(a.FileNameWithoutExtension)}").ToList();
+                registration.WriteAllText(string.Concat(functions.Select(f => $"extern \"C\" void {f}() {{}}\n")) +
+                    "extern \"C\" void RegisterAllClasses()\n{\n" + string.Concat(functions.Select(f => $"    {f}();\n")) + "}\n");
+            });
+            return new[] { registration };
         }
+
+        static string CIdentifier(string name) => new string(name.Select(c => char.IsLetterOrDigit(c) ? c : '_').ToArray());
     }
 }
