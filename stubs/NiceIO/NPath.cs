@@ -99,14 +99,20 @@ namespace NiceIO
 
         string[] Parts => m_Path == "." ? new string[0] : m_Path.TrimStart('/').Split('/');
 
+        /// <summary>Where one of the two paths is relative and the other not, both are made absolute.</summary>
+        static void MakeComparable(ref NPath self, ref NPath other)
+        {
+            if (self.IsRelative != other.IsRelative)
+            {
+                self = self.MakeAbsolute();
+                other = other.MakeAbsolute();
+            }
+        }
+
         public bool IsChildOf(NPath parent)
         {
             var self = this;
-            if (self.IsRelative != parent.IsRelative)
-            {
-                self = self.MakeAbsolute();
-                parent = parent.MakeAbsolute();
-            }
+            MakeComparable(ref self, ref parent);
             var parts = self.Parts;
             var parentParts = parent.Parts;
             return parts.Length > parentParts.Length && parentParts.SequenceEqual(parts.Take(parentParts.Length));
@@ -115,11 +121,7 @@ namespace NiceIO
         public NPath RelativeTo(NPath basePath)
         {
             var self = this;
-            if (self.IsRelative != basePath.IsRelative)
-            {
-                self = self.MakeAbsolute();
-                basePath = basePath.MakeAbsolute();
-            }
+            MakeComparable(ref self, ref basePath);
             var parts = self.Parts;
             var baseParts = basePath.Parts;
             int common = 0;
