@@ -61,8 +61,8 @@ namespace Tests
         [Fact]
         public void IdeProject_CommandLineRewriteRefusesWhatDiffersBetweenAbis()
         {
-            var folder = System.IO.Directory.CreateTempSubdirectory("sample-").FullName;
-            new Editor.SampleProject().Write(folder);
+            var folder = SampleBuild.NewFolder();
+            new Editor.SampleProject().Write(folder.ToString());
             var program = new AndroidPlayerBuildProgram.AndroidPlayerBuildProgram(new[] { $"{folder}/input.json", $"{folder}/output.json" });
             var adjust = program.GetType().GetMethod("AdjustCommandLineForGradle", BindingFlags.NonPublic | BindingFlags.Instance);
             string[] Adjust(string armv7, string arm64, out Dictionary<Architecture, List<string>> libraries)

@@ -26,9 +26,15 @@ namespace Tests
             Errors = errors;
         }
 
+        // Each run's samples sit in one folder, which the next run empties first.
+        static readonly NPath s_Root = new NPath(System.IO.Path.GetTempPath()).Combine("android-player-build-tests").Delete().CreateDirectory();
+
+        /// <summary>A fresh folder for a sample.</summary>
+        public static NPath NewFolder() => s_Root.Combine(Guid.NewGuid().ToString("N")).CreateDirectory();
+
         public static SampleBuild Run(Action<SampleProject> configure = null, Action<NPath> stage = null, params string[] settings)
         {
-            var folder = new NPath(Directory.CreateTempSubdirectory("sample-").FullName);
+            var folder = NewFolder();
             var sample = new SampleProject();
             foreach (var setting in settings)
                 sample.Apply(setting);
