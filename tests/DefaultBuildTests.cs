@@ -122,7 +122,7 @@ namespace Tests
         [Fact]
         public void Manifests_WarnWhenTheTemplateHasNoPlayerActivity()
         {
-            var build = SampleBuild.Run(stage: folder => folder.Combine("PlayerPackage/Apk/UnityManifest.xml").WriteAllText(
+            var build = SampleBuild.Run(stage: folder => folder.Combine("PlayerPackage/Apk/LibraryManifest.xml").WriteAllText(
                 "<manifest xmlns:android=\"http://schemas.android.com/apk/res/android\"><application/></manifest>")).Succeeded();
             Assert.Contains("warning: Unable to find unity activity in manifest", build.Errors);
         }

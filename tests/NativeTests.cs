@@ -95,7 +95,7 @@ namespace Tests
             Assert.Contains(".note.unity", libunity);
             Assert.Contains(".gnu_debuglink", libunity);
             Assert.DoesNotContain(".debug_info", libunity);
-            foreach (var symbol in new[] { " RegisterClasses_Assembly_CSharp", " RegisterAllClasses", " UnityRuntime_Start", " UnityExternal_Init" })
+            foreach (var symbol in new[] { " RegisterClasses_Assembly_CSharp", " RegisterAllClasses", " EngineRuntime_Start", " EngineExternal_Init" })
                 Assert.Contains(symbol, libunity);
             Assert.Contains("libunity.sym.so", Bee.TundraBackend.CommandRunner.Run($"readelf -p .gnu_debuglink \"{build.Path($"{JniLibs}/arm64-v8a/libunity.so")}\"").Output);
             Assert.Equal(build.Bytes($"{Artifacts}/libunity/arm64-v8a/libunity.sym.so"), build.Bytes($"{Symbols}/arm64-v8a/libunity.so"));

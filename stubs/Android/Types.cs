@@ -1,4 +1,4 @@
-// Stand-in for the engine's Android types library (Unity.Android.Types): the enums and data that the editor passes to the build program.
+// Stand-in for the engine's Android types library: the enums and data that the editor passes to the build program.
 using System;
 using System.Collections.Generic;
 using System.Linq;

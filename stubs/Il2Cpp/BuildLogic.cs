@@ -1,4 +1,4 @@
-// Stand-in for the IL-to-C++ converter's build logic (Unity.IL2CPP.*): its settings, its command line and the platform's base libraries.
+// Stand-in for the IL-to-C++ converter's build logic: its settings, its command line and the platform's base libraries.
 using System.Collections.Generic;
 using System.Linq;
 using Bee.NativeProgramSupport;

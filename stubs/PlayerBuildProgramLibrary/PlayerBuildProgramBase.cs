@@ -112,7 +112,7 @@ namespace PlayerBuildProgramLibrary
         {
             var assemblies = StagingArea.Combine("Data/Managed").Files("*.dll");
             var targets = assemblies.Select(a => LinkerOutput.Combine(a.FileName)).ToArray();
-            Backend.Current.AddCSharpAction("UnityLinker", targets, assemblies.Concat(GetPlatformLinkXmls().Select(x => new NPath(x))).ToArray(),
+            Backend.Current.AddCSharpAction("Linker", targets, assemblies.Concat(GetPlatformLinkXmls().Select(x => new NPath(x))).ToArray(),
                 context => { for (int i = 0; i < assemblies.Length; i++) assemblies[i].Copy(targets[i]); });
             return targets;
         }
@@ -217,7 +217,7 @@ namespace PlayerBuildProgramLibrary
         protected IEnumerable<NPath> SetupRegistrationFilesForCodeStripping()
         {
             var assemblies = LinkerOutput.Files("*.dll");
-            var registration = m_Artifacts.Combine("EngineStripping/UnityClassRegistration.cpp");
+            var registration = m_Artifacts.Combine("EngineStripping/ClassRegistration.cpp");
             Backend.Current.AddCSharpAction("ClassRegistration", new[] { registration }, assemblies, context =>
             {
                 var functions = assemblies.Select(a => $"RegisterClasses_{CIdentifier(a.FileNameWithoutExtension)}").ToList();

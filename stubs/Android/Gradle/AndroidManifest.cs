@@ -1,4 +1,4 @@
-// Stand-in for the engine's Android XML editing (Unity.Android.Gradle): resource files and manifests edited with System.Xml.Linq.
+// Stand-in for the engine's Android XML editing: resource files and manifests edited with System.Xml.Linq.
 using System.Collections.Generic;
 using System.Linq;
 using System.Xml.Linq;

@@ -1,4 +1,4 @@
-// Stand-in for the engine's Gradle project library (Unity.Android.Gradle): the Gradle project's layout and the files generated from its templates.
+// Stand-in for the engine's Gradle project library: the Gradle project's layout and the files generated from its templates.
 using System.Collections.Generic;
 using System.Linq;
 using System.Text.RegularExpressions;

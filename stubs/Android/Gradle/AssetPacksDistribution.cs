@@ -1,4 +1,4 @@
-// Stand-in for the engine's asset pack distribution (Unity.Android.Gradle): which module or asset pack each data file goes to.
+// Stand-in for the engine's asset pack distribution: which module or asset pack each data file goes to.
 using System;
 using System.Collections.Generic;
 using System.Linq;
