@@ -1,9 +1,9 @@
 using System;
 using System.Collections.Generic;
-using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Xml.Linq;
+using Bee.TundraBackend;
 using Editor;
 using NiceIO;
 
@@ -43,19 +43,8 @@ namespace Tests
             stage?.Invoke(folder);
 
             var program = System.IO.Path.Combine(AppContext.BaseDirectory, "AndroidPlayerBuildProgram.dll");
-            var start = new ProcessStartInfo("dotnet", $"\"{program}\" input.json output.json")
-            {
-                WorkingDirectory = folder.ToString(),
-                RedirectStandardError = true,
-                RedirectStandardOutput = true
-            };
-            using (var process = Process.Start(start))
-            {
-                var output = process.StandardOutput.ReadToEndAsync();
-                var errors = process.StandardError.ReadToEnd();
-                process.WaitForExit();
-                return new SampleBuild(folder, process.ExitCode, errors + output.Result);
-            }
+            var result = CommandRunner.Run($"cd \"{folder}\" && dotnet \"{program}\" input.json output.json");
+            return new SampleBuild(folder, result.ExitCode, result.Output);
         }
 
         public static SampleBuild Run(params string[] settings) => Run(null, null, settings);
@@ -81,28 +70,23 @@ namespace Tests
         public const string Artifacts = "Library/Bee/artifacts/Android";
 
         /// <summary>A library's header, sections and dynamic symbols, as readelf reads them.</summary>
-        public string Readelf(string relative) => Bee.TundraBackend.CommandRunner.Run($"readelf -h -S --dyn-syms -W \"{Path(relative)}\"").Output;
+        public string Readelf(string relative) => CommandRunner.Run($"readelf -h -S --dyn-syms -W \"{Path(relative)}\"").Output;
 
         /// <summary>The files in an archive and their methods, as Debian's 7-Zip lists them.</summary>
         public Dictionary<string, string> ArchiveEntries(string relative)
         {
-            var start = new ProcessStartInfo("7z", $"l -slt \"{Path(relative)}\"") { RedirectStandardOutput = true };
-            using (var process = Process.Start(start))
+            var entries = new Dictionary<string, string>();
+            string path = null;
+            foreach (var line in CommandRunner.Run($"7z l -slt \"{Path(relative)}\"").Output.Split('\n').Select(l => l.Trim()))
             {
-                var entries = new Dictionary<string, string>();
-                string path = null;
-                foreach (var line in process.StandardOutput.ReadToEnd().Split('\n').Select(l => l.Trim()))
-                {
-                    if (line.StartsWith("Path = "))
-                        path = line.Substring(7);
-                    else if (line == "Folder = +")
-                        path = null;
-                    else if (line.StartsWith("Method = ") && path != null)
-                        entries[path] = line.Substring(9);
-                }
-                process.WaitForExit();
-                return entries;
+                if (line.StartsWith("Path = "))
+                    path = line.Substring(7);
+                else if (line == "Folder = +")
+                    path = null;
+                else if (line.StartsWith("Method = ") && path != null)
+                    entries[path] = line.Substring(9);
             }
+            return entries;
         }
     }
 }
