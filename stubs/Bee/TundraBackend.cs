@@ -1,5 +1,4 @@
-// Stand-in for the backend's command execution (Bee.TundraBackend): runs one command line through the host's shell.
-using System;
+// Stand-in for the backend's command execution (Bee.TundraBackend): runs one command line through /bin/sh.
 using System.Diagnostics;
 
 namespace Bee.TundraBackend
@@ -14,9 +13,7 @@ namespace Bee.TundraBackend
 
         public static Result Run(string command)
         {
-            var startInfo = OperatingSystem.IsWindows()
-                ? new ProcessStartInfo("cmd", "/c " + command)
-                : new ProcessStartInfo("/bin/sh", new[] { "-c", command });
+            var startInfo = new ProcessStartInfo("/bin/sh", new[] { "-c", command });
             startInfo.RedirectStandardOutput = true;
             startInfo.RedirectStandardError = true;
             using (var process = Process.Start(startInfo))

@@ -137,7 +137,6 @@ namespace NiceIO
             return File.Exists(path.m_Path) || Directory.Exists(path.m_Path);
         }
 
-        public bool FileExists() => File.Exists(m_Path);
         public bool DirectoryExists() => Directory.Exists(m_Path);
 
         public NPath[] Files(string filter, bool recurse = false)

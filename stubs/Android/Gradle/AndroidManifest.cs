@@ -15,13 +15,12 @@ namespace Unity.Android.Gradle
             m_Document = XDocument.Parse(contents);
         }
 
-        /// <summary>Sets the value of each &lt;tag name="name"&gt; element, adding one where there is none.</summary>
+        /// <summary>
+        /// Sets the value of each &lt;tag name="name"&gt; element.
+        /// </summary>
         public void PatchStringRes(string tag, string name, string value)
         {
-            var elements = m_Document.Root.Descendants(tag).Where(e => (string)e.Attribute("name") == name).ToList();
-            if (elements.Count == 0)
-                m_Document.Root.Add(new XElement(tag, new XAttribute("name", name), value));
-            foreach (var element in elements)
+            foreach (var element in m_Document.Root.Descendants(tag).Where(e => (string)e.Attribute("name") == name))
                 element.Value = value;
         }
 
@@ -36,16 +35,7 @@ namespace Unity.Android.Gradle
         {
         }
 
-        XElement Application
-        {
-            get
-            {
-                var application = m_Document.Root.Element("application");
-                if (application == null)
-                    m_Document.Root.Add(application = new XElement("application"));
-                return application;
-            }
-        }
+        XElement Application => m_Document.Root.Element("application");
 
         static string Bool(bool value) => value ? "true" : "false";
 
