@@ -7,7 +7,9 @@ using static Tests.SampleBuild;
 
 namespace Tests
 {
-    /// <summary>The jobs of the default build: Gradle, Mono, ARMv7 and ARM64, no split, symbols.</summary>
+    /// <summary>
+    /// The jobs of the default build: Gradle, Mono, ARMv7 and ARM64, no split, symbols.
+    /// </summary>
     public class DefaultBuildTests
     {
         static readonly Lazy<SampleBuild> s_Default = new Lazy<SampleBuild>(() => SampleBuild.Run().Succeeded());

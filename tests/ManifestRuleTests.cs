@@ -14,7 +14,9 @@ namespace Tests
             (string)manifest.Element("application").Element("activity").Attribute(Android + name);
         public static string[] Permissions(XElement manifest) =>
             manifest.Elements("uses-permission").Select(p => (string)p.Attribute(Android + "name")).ToArray();
-        /// <summary>The feature's "required" value, or null where the feature is not declared.</summary>
+        /// <summary>
+        /// The feature's "required" value, or null where the feature is not declared.
+        /// </summary>
         public static string Feature(XElement manifest, string name) =>
             manifest.Elements("uses-feature").Where(f => (string)f.Attribute(Android + "name") == name).Select(f => (string)f.Attribute(Android + "required")).FirstOrDefault();
         public static string GlesVersion(XElement manifest) =>
@@ -23,7 +25,9 @@ namespace Tests
             manifest.Element("application").Elements("meta-data").Where(m => (string)m.Attribute(Android + "name") == name).Select(m => (string)m.Attribute(Android + "value")).FirstOrDefault();
     }
 
-    /// <summary>The rules by which the library manifest follows the manifest settings.</summary>
+    /// <summary>
+    /// The rules by which the library manifest follows the manifest settings.
+    /// </summary>
     public class ManifestRuleTests
     {
         static XElement LibraryManifestFor(System.Action<Editor.SampleProject> configure) =>

@@ -8,7 +8,9 @@ using static Tests.SampleBuild;
 
 namespace Tests
 {
-    /// <summary>Native code: the IL-to-C++ build and IDE project, engine code stripping and their symbols.</summary>
+    /// <summary>
+    /// Native code: the IL-to-C++ build and IDE project, engine code stripping and their symbols.
+    /// </summary>
     public class NativeTests
     {
         const string Symbols = Project + "/unityLibrary/symbols";

@@ -6,7 +6,9 @@ using static Tests.SampleBuild;
 
 namespace Tests
 {
-    /// <summary>The rules beneath player data, Gradle resources and symbols.</summary>
+    /// <summary>
+    /// The rules beneath player data, Gradle resources and symbols.
+    /// </summary>
     public class RuleTests
     {
         const string Res = Project + "/launcher/src/main/res";

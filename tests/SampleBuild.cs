@@ -29,7 +29,9 @@ namespace Tests
         // Each run's samples sit in one folder, which the next run empties first.
         static readonly NPath s_Root = new NPath(System.IO.Path.GetTempPath()).Combine("android-player-build-tests").Delete().CreateDirectory();
 
-        /// <summary>A fresh folder for a sample.</summary>
+        /// <summary>
+        /// A fresh folder for a sample.
+        /// </summary>
         public static NPath NewFolder() => s_Root.Combine(Guid.NewGuid().ToString("N")).CreateDirectory();
 
         public static SampleBuild Run(Action<SampleProject> configure = null, Action<NPath> stage = null, params string[] settings)
@@ -49,7 +51,9 @@ namespace Tests
 
         public static SampleBuild Run(params string[] settings) => Run(null, null, settings);
 
-        /// <summary>The build must have succeeded.</summary>
+        /// <summary>
+        /// The build must have succeeded.
+        /// </summary>
         public SampleBuild Succeeded()
         {
             if (ExitCode != 0)
@@ -69,10 +73,14 @@ namespace Tests
         public const string LibraryManifest = Project + "/unityLibrary/src/main/AndroidManifest.xml";
         public const string Artifacts = "Library/Bee/artifacts/Android";
 
-        /// <summary>A library's header, sections and dynamic symbols, as readelf reads them.</summary>
+        /// <summary>
+        /// A library's header, sections and dynamic symbols, as readelf reads them.
+        /// </summary>
         public string Readelf(string relative) => CommandRunner.Run($"readelf -h -S --dyn-syms -W \"{Path(relative)}\"").Output;
 
-        /// <summary>The files in an archive and their methods, as Debian's 7-Zip lists them.</summary>
+        /// <summary>
+        /// The files in an archive and their methods, as Debian's 7-Zip lists them.
+        /// </summary>
         public Dictionary<string, string> ArchiveEntries(string relative)
         {
             var entries = new Dictionary<string, string>();

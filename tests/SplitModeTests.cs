@@ -5,7 +5,9 @@ using static Tests.SampleBuild;
 
 namespace Tests
 {
-    /// <summary>The split modes: OBB, asset packs and custom asset packs.</summary>
+    /// <summary>
+    /// The split modes: OBB, asset packs and custom asset packs.
+    /// </summary>
     public class SplitModeTests
     {
         const string Assets = Project + "/unityLibrary/src/main/assets";

@@ -138,7 +138,9 @@ namespace Bee.Core
         public static Architecture x86 { get; } = new x86Architecture();
         public static Architecture x64 { get; } = new x64Architecture();
 
-        /// <summary>The name that the IL-to-C++ converter takes for this architecture.</summary>
+        /// <summary>
+        /// The name that the IL-to-C++ converter takes for this architecture.
+        /// </summary>
         public abstract string DisplayName { get; }
     }
 

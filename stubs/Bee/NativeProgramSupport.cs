@@ -10,7 +10,9 @@ namespace Bee.NativeProgramSupport
     {
         public abstract Architecture Architecture { get; }
 
-        /// <summary>Sets up the build of a shared library from C++ sources and static libraries.</summary>
+        /// <summary>
+        /// Sets up the build of a shared library from C++ sources and static libraries.
+        /// </summary>
         public abstract BuiltNativeProgram SetupSharedLibrary(NPath output, IEnumerable<NPath> sources, IEnumerable<NPath> libraries);
     }
 
@@ -57,7 +59,9 @@ namespace Bee.NativeProgramSupport
             SupportFiles = new FileList(new NPath[0]);
         }
 
-        /// <summary>Copies the program into the folder; the copy is the result.</summary>
+        /// <summary>
+        /// Copies the program into the folder; the copy is the result.
+        /// </summary>
         public BuiltNativeProgram DeployTo(NPath directory)
         {
             return new BuiltNativeProgram(Backend.Current.SetupCopyFile(directory.Combine(Path.FileName), Path), Symbols.Files);

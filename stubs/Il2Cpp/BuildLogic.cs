@@ -13,7 +13,9 @@ namespace Unity.IL2CPP.Api
         Release
     }
 
-    /// <summary>The converter's environment; the stand-in's build logic reads nothing of it.</summary>
+    /// <summary>
+    /// The converter's environment; the stand-in's build logic reads nothing of it.
+    /// </summary>
     public class EnvironmentData
     {
     }
@@ -74,7 +76,9 @@ namespace Unity.IL2CPP.Bee.BuildLogic
         {
         }
 
-        /// <summary>The converter's command line that compiles the generated code for one architecture.</summary>
+        /// <summary>
+        /// The converter's command line that compiles the generated code for one architecture.
+        /// </summary>
         public IEnumerable<string> IL2CPPCompileCppCommandLineFor(CompilationRequest request, ConversionAndCompilationSettings settings)
         {
             yield return "--compile-cpp";

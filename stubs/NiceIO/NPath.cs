@@ -76,7 +76,9 @@ namespace NiceIO
             }
         }
 
-        /// <summary>The extension without its dot, or "" when there is none.</summary>
+        /// <summary>
+        /// The extension without its dot, or "" when there is none.
+        /// </summary>
         public string Extension
         {
             get
@@ -99,7 +101,9 @@ namespace NiceIO
 
         string[] Parts => m_Path == "." ? new string[0] : m_Path.TrimStart('/').Split('/');
 
-        /// <summary>Where one of the two paths is relative and the other not, both are made absolute.</summary>
+        /// <summary>
+        /// Where one of the two paths is relative and the other not, both are made absolute.
+        /// </summary>
         static void MakeComparable(ref NPath self, ref NPath other)
         {
             if (self.IsRelative != other.IsRelative)

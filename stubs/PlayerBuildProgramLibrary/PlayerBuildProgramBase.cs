@@ -26,7 +26,9 @@ namespace PlayerBuildProgramLibrary
         protected readonly List<NPath> m_FeaturesCheckedList = new List<NPath>();
         readonly string m_OutputDataPath;
 
-        /// <summary>args[0] is the input data file, args[1] the output data file.</summary>
+        /// <summary>
+        /// args[0] is the input data file, args[1] the output data file.
+        /// </summary>
         protected PlayerBuildProgramBase(string[] args)
         {
             Backend.Current = new Backend();
@@ -213,7 +215,9 @@ namespace PlayerBuildProgramLibrary
             };
         }
 
-        /// <summary>The engine's class registration for the linker output: one function an assembly.</summary>
+        /// <summary>
+        /// The engine's class registration for the linker output: one function an assembly.
+        /// </summary>
         protected IEnumerable<NPath> SetupRegistrationFilesForCodeStripping()
         {
             var assemblies = LinkerOutput.Files("*.dll");

@@ -63,7 +63,9 @@ namespace Unity.Android.Gradle
         public void OverrideTheme(string theme) => Application.SetAttributeValue(AndroidNamespace + "theme", theme);
         public void SetApplicationFlag(string name, bool value) => Application.SetAttributeValue(AndroidNamespace + name, Bool(value));
 
-        /// <summary>The names of the activities that carry the meta-data with that name and value.</summary>
+        /// <summary>
+        /// The names of the activities that carry the meta-data with that name and value.
+        /// </summary>
         public List<string> GetActivitiesByMetadata(string name, string value)
         {
             return Activities.Where(a => a.Elements("meta-data").Any(m => (string)m.Attribute(AndroidNamespace + "name") == name && (string)m.Attribute(AndroidNamespace + "value") == value))
@@ -96,7 +98,9 @@ namespace Unity.Android.Gradle
 
         public bool HasLeanbackLauncherActivity() => ActivitiesWithCategory("android.intent.category.LEANBACK_LAUNCHER").Any();
 
-        /// <summary>Adds the LEANBACK_LAUNCHER category beside the LAUNCHER one; false where no activity has that.</summary>
+        /// <summary>
+        /// Adds the LEANBACK_LAUNCHER category beside the LAUNCHER one; false where no activity has that.
+        /// </summary>
         public bool AddLeanbackLauncherActivity()
         {
             var launcher = ActivitiesWithCategory("android.intent.category.LAUNCHER").FirstOrDefault();
@@ -120,7 +124,9 @@ namespace Unity.Android.Gradle
         public void AddApplicationMetaDataAttribute(string name, string value) => Named(Application, "meta-data", name).SetAttributeValue(AndroidNamespace + "value", value);
         public void SetNotchSupport(bool supported) => AddApplicationMetaDataAttribute("notch_support", Bool(supported));
 
-        /// <summary>Replaces the required OpenGL ES version, where there is one.</summary>
+        /// <summary>
+        /// Replaces the required OpenGL ES version, where there is one.
+        /// </summary>
         public void AddGLESVersion(string version)
         {
             m_Document.Root.Elements("uses-feature").Where(e => e.Attribute(AndroidNamespace + "glEsVersion") != null).Remove();

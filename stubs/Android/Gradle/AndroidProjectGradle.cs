@@ -82,7 +82,9 @@ namespace Unity.Android.Gradle
                 $"    packName = \"{pack.Name}\"\n    dynamicDelivery {{\n        deliveryType = \"{DeliveryTypeName(pack.DeliveryType)}\"\n    }}\n}}\n";
         }
 
-        /// <summary>Replaces each "**NAME**" marker of the template with its value.</summary>
+        /// <summary>
+        /// Replaces each "**NAME**" marker of the template with its value.
+        /// </summary>
         string FromTemplate(string templatePath)
         {
             var packs = m_CreateInfo.AssetPacks ?? new AndroidAssetPack[0];
@@ -134,7 +136,9 @@ namespace Unity.Android.Gradle
             m_VisualStudioCreateInfo = visualStudioCreateInfo;
         }
 
-        /// <summary>The Gradle files, and a Visual Studio project that builds them with the Gradle wrapper.</summary>
+        /// <summary>
+        /// The Gradle files, and a Visual Studio project that builds them with the Gradle wrapper.
+        /// </summary>
         public override Dictionary<string, string> GenerateFileContents()
         {
             var files = base.GenerateFileContents();
