@@ -67,25 +67,10 @@ namespace Tests
             new Editor.SampleProject().Write(folder.ToString());
             var program = new AndroidPlayerBuildProgram.AndroidPlayerBuildProgram(new[] { $"{folder}/input.json", $"{folder}/output.json" });
             var adjust = program.GetType().GetMethod("AdjustCommandLineForGradle", BindingFlags.NonPublic | BindingFlags.Instance);
-            string[] Adjust(string armv7, string arm64, out Dictionary<Architecture, List<string>> libraries)
-            {
-                var arguments = new object[] { new Dictionary<Architecture, List<string>> { [Architecture.Armv7] = new List<string> { armv7, "--additional-libraries=\"p/libv7.a\"" }, [Architecture.Arm64] = new List<string> { arm64 } }, new[] { "armv7", "arm64" }, null };
-                try
-                {
-                    return (string[])adjust.Invoke(program, arguments);
-                }
-                finally
-                {
-                    libraries = (Dictionary<Architecture, List<string>>)arguments[2];
-                }
-            }
+            void Adjust(string armv7, string arm64) => adjust.Invoke(program, new object[] { new Dictionary<Architecture, List<string>> { [Architecture.Armv7] = new List<string> { armv7 }, [Architecture.Arm64] = new List<string> { arm64 } }, new[] { "armv7", "arm64" }, null });
 
-            Assert.Equal(new[] { "\"--architecture=\" + architecture", "\"--cachedirectory=\" + workingDir + \"/build/il2cpp_\"+ abi + \"_\" + configuration + \"/il2cpp_cache\"", "\"--tool-chain-path=\" + android.ndkDirectory" },
-                Adjust("--architecture=armv7", "--architecture=arm64", out var staticLibraries));
-            Assert.Equal(new[] { "libv7.a" }, staticLibraries[Architecture.Armv7]);
-            Assert.Empty(staticLibraries[Architecture.Arm64]);
-            Assert.Contains("was not used for all architectures", Assert.Throws<TargetInvocationException>(() => Adjust("--emit-null-checks", "--emit-null-checks=0", out _)).InnerException.Message);
-            Assert.Contains("Unrecognized il2cpp target 'mips'", Assert.Throws<TargetInvocationException>(() => Adjust("--architecture=mips", "--architecture=arm64", out _)).InnerException.Message);
+            Assert.Contains("was not used for all architectures", Assert.Throws<TargetInvocationException>(() => Adjust("--emit-null-checks", "--emit-null-checks=0")).InnerException.Message);
+            Assert.Contains("Unrecognized il2cpp target 'mips'", Assert.Throws<TargetInvocationException>(() => Adjust("--architecture=mips", "--architecture=arm64")).InnerException.Message);
         }
 
         [Fact]

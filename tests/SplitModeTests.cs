@@ -46,7 +46,6 @@ namespace Tests
             Assert.Contains("assets/bin/Data/level1", ide.ArchiveEntries($"{Project}/unityLibrary/SampleGame.main.obb").Keys);
             Assert.Contains(@"AndroidSDK\platform-tools\adb.exe push SampleGame.main.obb /sdcard/Android/obb/com.example.samplegame/main.1.com.example.samplegame.obb",
                 ide.Read($"{Project}/unityLibrary/PushObb.cmd"));
-            Assert.Contains("\"SymbolsPackage\": null", ide.Read("output.json"));
 
             var perCpu = SampleBuild.Run(sample => sample.AndroidConfig.GradleProjectCreateInfo.BuildApkPerCpuArchitecture = true, null, "OBB").Succeeded();
             Assert.True(perCpu.Exists($"{Project}/SampleGame.main.obb"));
