@@ -14,7 +14,7 @@ namespace BeeBuildProgramCommon
             NPath result = path;
             if (result.Exists() || !result.IsChildOf("Packages"))
                 return result;
-            var parts = path.Replace('\\', '/').Split('/', 3);
+            var parts = result.ToString().Split('/', 3);
             foreach (var cached in new NPath("Library/PackageCache").Exists() ? System.IO.Directory.GetDirectories("Library/PackageCache", parts[1] + "@*") : new string[0])
                 return parts.Length > 2 ? cached.ToNPath().Combine(parts[2]) : cached.ToNPath();
             return result;

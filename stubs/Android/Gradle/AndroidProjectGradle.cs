@@ -2,6 +2,7 @@
 using System.Collections.Generic;
 using System.Linq;
 using System.Text.RegularExpressions;
+using Bee.BuildTools;
 using NiceIO;
 using Unity.Android.Types;
 
@@ -42,7 +43,7 @@ namespace Unity.Android.Gradle
         /// <summary>
         /// Data files that the first scene loads stay in the base module, whatever the split mode.
         /// </summary>
-        public static bool IsFirstSceneResource(string dataRelativePath) => s_FirstSceneResource.IsMatch(dataRelativePath.Replace('\\', '/'));
+        public static bool IsFirstSceneResource(string dataRelativePath) => s_FirstSceneResource.IsMatch(dataRelativePath.ForwardSlashes());
 
         protected readonly NPath m_ProjectPath;
         protected readonly AndroidGradleProjectCreateInfo m_CreateInfo;
@@ -143,7 +144,7 @@ namespace Unity.Android.Gradle
         {
             var files = base.GenerateFileContents();
             var gradleDir = m_VisualStudioCreateInfo.GradleProjectRelativePath;
-            var items = files.Keys.Select(f => $"    <GradleTemplate Include=\"{new NPath(f).RelativeTo(m_VisualStudioProjectPath).ToString().Replace('/', '\\')}\" />\n");
+            var items = files.Keys.Select(f => $"    <GradleTemplate Include=\"{new NPath(f).RelativeTo(m_VisualStudioProjectPath).ToString().BackwardsSlashes()}\" />\n");
             files[m_VisualStudioProjectPath.Combine(m_VisualStudioProjectPath.FileName + ".androidproj").ToString()] =
                 "<?xml version=\"1.0\" encoding=\"utf-8\"?>\n<Project DefaultTargets=\"Build\" ToolsVersion=\"14.0\" xmlns=\"http://schemas.microsoft.com/developer/msbuild/2003\">\n" +
                 $"  <PropertyGroup>\n    <RootNamespace>{m_VisualStudioProjectPath.FileName}</RootNamespace>\n    <GradleProjectDirectory>{gradleDir}</GradleProjectDirectory>\n    <GradleWrapper>{gradleDir}\\gradlew.bat</GradleWrapper>\n  </PropertyGroup>\n" +
