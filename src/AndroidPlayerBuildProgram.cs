@@ -373,7 +373,7 @@ namespace AndroidPlayerBuildProgram
                 //                                        ^^^^^^^^^^^^^^^^^^^^^^^^^^^^^^^^^^^^^^^^
                 int endIndex = srcAPKResources.ToString().Length;
                 var endPart = file.ToString().Substring(endIndex + 1);
-                NPath target = LauncherSrcMain.Combine(endPart);
+                NPath target = LibrarySrcMain.Combine(endPart);
                 yield return FilesHelper.SetupCopyFile(target, file);
             }
         }

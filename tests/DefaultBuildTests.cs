@@ -88,7 +88,8 @@ namespace Tests
         public void GradleResources_StringsStylesAndIcons()
         {
             var res = $"{Project}/launcher/src/main/res";
-            Assert.Equal(Default.Read("PlayerPackage/Apk/res/values/ids.xml"), Default.Read($"{res}/values/ids.xml"));
+            Assert.Equal(Default.Read("PlayerPackage/Apk/res/values/ids.xml"), Default.Read($"{Project}/unityLibrary/src/main/res/values/ids.xml"));
+            Assert.False(Default.Exists($"{res}/values/ids.xml"));
             Assert.Equal("SampleGame", Default.Xml($"{res}/values/strings.xml").Element("string").Value);
             // Target SDK 31: values-v33 is left out; the cutout mode is reset where the safe area is kept.
             foreach (var module in new[] { res, $"{Project}/unityLibrary/src/main/res" })
