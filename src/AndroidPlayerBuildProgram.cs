@@ -1179,7 +1179,7 @@ namespace AndroidPlayerBuildProgram
                 new[] { strippedFilePath },
                 new[] { unstrippedSharedLibraryPath, abiTools.StripPath.ToNPath() },
                 Bee.Tools.EnumerableExtensions.InQuotes(abiTools.StripPath),
-                new[] { stripFlags, $"-o {strippedFilePath}", unstrippedSharedLibraryPath.InQuotes() }, false
+                new[] { stripFlags, $"-o {strippedFilePath.InQuotes()}", unstrippedSharedLibraryPath.InQuotes() }, false
             );
             Backend.Current.AddAction($"Adding note {strippedFilePath} -> {outputFilePath}",
                 new[] { outputFilePath },
