@@ -1597,7 +1597,7 @@ namespace AndroidPlayerBuildProgram
 
         NPath VariationSymbolsDirectory => VariationDirectory.Combine("Symbols");
         /// <summary>
-        /// IDE exports add the version name and code to the zip name, for example
+        /// Builds other than IDE exports add the version name and code to the zip name, for example
         /// "game-1.0-v3.symbols.zip".
         /// </summary>
         NPath SymbolsPath
@@ -1606,7 +1606,7 @@ namespace AndroidPlayerBuildProgram
             {
                 var info = AndroidConfig.GradleProjectCreateInfo;
                 var baseName = DestinationPath.FileNameWithoutExtension;
-                if (PlayerBuildConfig.GenerateIdeProject)
+                if (!PlayerBuildConfig.GenerateIdeProject)
                     return DestinationPath.Parent.Combine($"{baseName}-{info.VersionName}-v{info.VersionCode}.symbols.zip");
                 return DestinationPath.Parent.Combine($"symbols.zip");
             }

@@ -22,7 +22,7 @@ namespace Tests
             Assert.Equal("Build/Game", output.GetProperty("GradleProjectDir").GetString());
             Assert.Equal($"{Artifacts}/ManagedStripped", output.GetProperty("PlayerManagedAssembliesDir").GetString());
             Assert.Equal(JsonValueKind.Null, output.GetProperty("Obb").ValueKind);
-            Assert.Equal("Build/symbols.zip", output.GetProperty("SymbolsPackage").GetString());
+            Assert.Equal(SymbolsZip, output.GetProperty("SymbolsPackage").GetString());
             Assert.Equal("Build/Il2CppBackup", output.GetProperty("Il2CppBackupFolder").GetString());
         }
 
@@ -191,7 +191,7 @@ namespace Tests
             foreach (var abi in new[] { "armeabi-v7a", "arm64-v8a" })
                 foreach (var library in new[] { "libmain", "libunity", "libmonobdwgc-2.0" })
                     Assert.Equal(Default.Bytes($"PlayerPackage/Variations/mono2x/Release/Symbols/{abi}/{library}.sym.so"), Default.Bytes($"{Project}/unityLibrary/symbols/{abi}/{library}.so"));
-            var entries = Default.ArchiveEntries("Build/symbols.zip");
+            var entries = Default.ArchiveEntries(SymbolsZip);
             Assert.Equal(6, entries.Count);
             Assert.Contains("arm64-v8a/libmonobdwgc-2.0.so", entries.Keys);
         }

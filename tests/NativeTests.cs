@@ -31,7 +31,7 @@ namespace Tests
             Assert.Contains("il2cpp_Assembly_CSharp", build.Read("Build/Il2CppBackup/Assembly-CSharp.cpp"));
             Assert.False(build.Exists($"{Data}/Managed/Assembly-CSharp.dll") || build.Exists($"{JniLibs}/arm64-v8a/libmonobdwgc-2.0.so"));
             Assert.Equal(build.Bytes($"{Artifacts}/il2cppBuild/arm64/GameAssembly.sym.so"), build.Bytes($"{Symbols}/arm64-v8a/GameAssembly.so"));
-            Assert.Contains("armeabi-v7a/GameAssembly.so", build.ArchiveEntries("Build/symbols.zip").Keys);
+            Assert.Contains("armeabi-v7a/GameAssembly.so", build.ArchiveEntries(SymbolsZip).Keys);
         }
 
         [Fact]
@@ -86,7 +86,7 @@ namespace Tests
                 Assert.Contains(symbol, libunity);
             Assert.Contains("libunity.sym.so", Bee.TundraBackend.CommandRunner.Run($"readelf -p .gnu_debuglink \"{build.Path($"{JniLibs}/arm64-v8a/libunity.so")}\"").Output);
             Assert.Equal(build.Bytes($"{Artifacts}/libunity/arm64-v8a/libunity.sym.so"), build.Bytes($"{Symbols}/arm64-v8a/libunity.so"));
-            Assert.Contains("arm64-v8a/libunity.so", build.ArchiveEntries("Build/symbols.zip").Keys);
+            Assert.Contains("arm64-v8a/libunity.so", build.ArchiveEntries(SymbolsZip).Keys);
         }
 
         [Fact]

@@ -64,7 +64,7 @@ namespace Tests
         public void Symbols_DisabledMakesNoZip()
         {
             var build = SampleBuild.Run(sample => sample.AndroidConfig.CreateSymbols = AndroidCreateSymbols.Disabled).Succeeded();
-            Assert.False(build.Exists("Build/symbols.zip"));
+            Assert.False(build.Exists(SymbolsZip));
             Assert.Contains("\"SymbolsPackage\": null", build.Read("output.json"));
         }
 
@@ -80,7 +80,7 @@ namespace Tests
             Assert.Contains("warning: Failed to locate 'libmain.{.dbg.so,.sym.so,.so}' symbol in PlayerPackage/Variations/mono2x/Release/Symbols/arm64-v8a", build.Errors);
             Assert.False(build.Exists($"{Project}/unityLibrary/symbols/arm64-v8a/libmain.so"));
             Assert.Equal(5, build.Bytes($"{Project}/unityLibrary/symbols/arm64-v8a/libunity.so").Length);
-            Assert.Contains("armeabi-v7a/libmain.so", build.ArchiveEntries("Build/symbols.zip").Keys);
+            Assert.Contains("armeabi-v7a/libmain.so", build.ArchiveEntries(SymbolsZip).Keys);
         }
     }
 }

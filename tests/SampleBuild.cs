@@ -72,6 +72,7 @@ namespace Tests
         public const string JniLibs = Project + "/unityLibrary/src/main/jniLibs";
         public const string LibraryManifest = Project + "/unityLibrary/src/main/AndroidManifest.xml";
         public const string Artifacts = "Library/Bee/artifacts/Android";
+        public const string SymbolsZip = "Build/Game-1.0-v1.symbols.zip";
 
         /// <summary>
         /// A library's header, sections and dynamic symbols, as readelf reads them.
