@@ -469,7 +469,7 @@ namespace AndroidPlayerBuildProgram.Actions
             
 
             if (diagnostics.EvalFeatureUsage("UnityEngine.Handheld::Vibrate", kPermissionVibrate + " was added"))
-                manifest.AddUsesPermission("android.permission.VIBRATE");
+                manifest.AddUsesPermission(kPermissionVibrate);
             if (diagnostics.EvalFeatureUsage("UnityEngine.Application::get_internetReachability", kPermissionAccessNetworkState + " was added"))
                 manifest.AddUsesPermission(kPermissionAccessNetworkState);
             
