@@ -849,7 +849,7 @@ namespace AndroidPlayerBuildProgram
             foreach (var program in builtNativePrograms)
             {
                 Bee.NativeProgramSupport.ToolChain toolchain = program.Key;
-                Bee.NativeProgramSupport.BuiltNativeProgram builtNativeProgram = (Bee.NativeProgramSupport.BuiltNativeProgram)program.Value;
+                Bee.NativeProgramSupport.BuiltNativeProgram builtNativeProgram = program.Value;
                 AndroidTargetDeviceType deviceType = AndroidUtils.GetAndroidTargetDeviceType(toolchain);
                 // Symbol and support files are stored per architecture for CollectSymbols, so this
                 // must run before SetupSymbols.
