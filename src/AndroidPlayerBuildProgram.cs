@@ -171,7 +171,7 @@ namespace AndroidPlayerBuildProgram
         readonly string IL2CppCmdArgOutputPath = "--outputpath=";
         readonly string IL2CppCmdArgCacheDirectory = "--cachedirectory=";
         readonly string IL2CppCmdArgBaseLibDirectory = "--baselib-directory=";
-        readonly string IL2CppCmdArgBaseGenerateCppDir = "--generatedcppdir=";
+        readonly string IL2CppCmdArgGeneratedCppDir = "--generatedcppdir=";
         readonly string IL2CppCmdArgConfiguration = "--configuration=";
         readonly string IL2CppCmdArgProfilerOutputFile = "--profiler-output-file=";
         readonly Dictionary<AndroidArchitecture, NPath[]> m_Il2CppSymbols = new Dictionary<AndroidArchitecture, NPath[]>();
@@ -971,10 +971,10 @@ namespace AndroidPlayerBuildProgram
                     {
                         adjustedArgument = "\"" + IL2CppCmdArgBaseLibDirectory + "\" + workingDir + \"/" + staticLibsDir + "/\" + abi";
                     }
-                    else if (argument.StartsWith(IL2CppCmdArgBaseGenerateCppDir))
+                    else if (argument.StartsWith(IL2CppCmdArgGeneratedCppDir))
                     {
-                        string subDir = argument.Substring(IL2CppCmdArgBaseGenerateCppDir.Length).Trim(new char[] { '"' });
-                        adjustedArgument = "\"" + IL2CppCmdArgBaseGenerateCppDir + "\" + workingDir + \"/" + projectPath + "/" + subDir + "\"";
+                        string subDir = argument.Substring(IL2CppCmdArgGeneratedCppDir.Length).Trim(new char[] { '"' });
+                        adjustedArgument = "\"" + IL2CppCmdArgGeneratedCppDir + "\" + workingDir + \"/" + projectPath + "/" + subDir + "\"";
                     }
                     else if (argument.StartsWith(IL2CppCmdArgConfiguration))
                     {
