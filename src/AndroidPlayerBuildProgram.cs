@@ -904,7 +904,7 @@ namespace AndroidPlayerBuildProgram
 
                 // A fixed relative generated-code folder is appended, which
                 // AdjustCommandLineForGradle rewrites under the library project path.
-                commandLine.Add("--generatedcppdir=\"Il2CppOutputProject/Source/il2cppOutput\"");
+                commandLine.Add(IL2CppCmdArgGeneratedCppDir + "\"Il2CppOutputProject/Source/il2cppOutput\"");
 
                 arguments[architecture] = commandLine;
 
