@@ -1036,14 +1036,14 @@ namespace AndroidPlayerBuildProgram
             // "arm32" is accepted as well as each device type's IL2CPP architecture name, since
             // the command line for ARMv7 may carry it.
             string[] acceptableIl2CppTargets = DeviceTypes.Select(a => a.Il2CppArchitecture).Concat(new[] { "arm32" }).ToArray();
-            var commandLines = SetupIl2CppIdeCommandLine(this.Architectures, out var args, out var configuration).ToArray();
+            var convSourceFiles = SetupIl2CppIdeCommandLine(this.Architectures, out var args, out var configuration).ToArray();
             var commandLine = AdjustCommandLineForGradle(args, acceptableIl2CppTargets, out var perArchitectureDependentLibraries);
 
             // Generated sources are mapped from the IL2CPP cpp output into the project's
             // Il2CppOutputProject/Source/il2cppOutput, which matches the --generatedcppdir added
             // to each command line.
             Func<NPath, NPath> mapPathToProject = p => ($"Il2CppOutputProject/Source/il2cppOutput/{p.RelativeTo(Il2CppOutput + "/cpp")}").ToNPath();
-            foreach (var file in commandLines)
+            foreach (var file in convSourceFiles)
             {
                 result.Add(Bee.Core.CopyTool.Instance().Setup($"{LibrarySrcMain}/{mapPathToProject(file)}", file));
             }
