@@ -42,8 +42,7 @@ namespace AndroidPlayerBuildProgram.Actions
 
             // The returned list reflects the directory's current contents. A dummy name stands in
             // when it is empty, such as before the first build.
-            var splitFiles = FilesHelper.FilesIfNotEmptyOrDummy(targetDir, false, "*", $"dummy_{sourceFile.FileName}");
-            return splitFiles;
+            return FilesHelper.FilesIfNotEmptyOrDummy(targetDir, false, "*", $"dummy_{sourceFile.FileName}");
         }
 
         private static string GeneratePath(NPath targetDirectory, NPath sourceFile, long splitNr = -1)
